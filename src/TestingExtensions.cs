@@ -26,7 +26,7 @@ public static class TestingExtensions
             builder.AddAttribute(1, "ChildContent", fragment);
             builder.CloseComponent();
         };
-        return ctx.RenderFragment(component);
+        return new RenderedFragment(component, ctx.MountFragment(component).Root);
     }
 
     /// <summary>
@@ -42,8 +42,9 @@ public static class TestingExtensions
         {
             throw new ArgumentNullException(nameof(ctx));
         }
+        TComponent instance = default!;
         // Sequence numbers start at 1 after the component frame and rise by one per parameter;
-        // with two parameters they are 1 and 2.
+        // with two parameters they are 1 and 2, and the instance capture follows them.
         var childFragment = new RenderFragment(builder =>
         {
             builder.OpenComponent<TComponent>(0);
@@ -52,11 +53,17 @@ public static class TestingExtensions
             {
                 builder.AddAttribute(i++, p.Name, p.Value);
             }
+            builder.AddComponentReferenceCapture(i, component => instance = (TComponent)component);
             builder.CloseComponent();
         });
-        // This parses the fragment directly, so no context renderer is involved and nothing from
-        // the context's services reaches the component.
-        var dom = RenderTreeParser.ParseToDom(childFragment);
-        return new RenderedComponent<TComponent>(childFragment, dom);
+        // The layout is mounted in the context's renderer with the component as its ChildContent,
+        // so the result follows the live tree.
+        var mounted = ctx.MountFragment(builder =>
+        {
+            builder.OpenComponent<TLayout>(0);
+            builder.AddAttribute(1, "ChildContent", childFragment);
+            builder.CloseComponent();
+        });
+        return new RenderedComponent<TComponent>(childFragment, mounted) { Instance = instance };
     }
 }
