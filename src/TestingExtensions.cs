@@ -18,16 +18,18 @@ public static class TestingExtensions
         {
             throw new ArgumentNullException(nameof(ctx));
         }
-        // The fragment is captured, not evaluated, so the layout receives it as its ChildContent
-        // parameter when it renders.
-        RenderFragment component = builder =>
-        {
-            builder.OpenComponent<TLayout>(0);
-            builder.AddAttribute(1, "ChildContent", fragment);
-            builder.CloseComponent();
-        };
+        RenderFragment component = InLayout<TLayout>(fragment);
         return new RenderedFragment(component, ctx.MountFragment(component).Root);
     }
+
+    // The fragment is captured, not evaluated, so the layout receives it as its ChildContent
+    // parameter when it renders.
+    private static RenderFragment InLayout<TLayout>(RenderFragment fragment) where TLayout : IComponent => builder =>
+    {
+        builder.OpenComponent<TLayout>(0);
+        builder.AddAttribute(1, "ChildContent", fragment);
+        builder.CloseComponent();
+    };
 
     /// <summary>
     /// Renders a component within a <see cref="LayoutComponentBase" />.
@@ -58,12 +60,7 @@ public static class TestingExtensions
         });
         // The layout is mounted in the context's renderer with the component as its ChildContent,
         // so the result follows the live tree.
-        var mounted = ctx.MountFragment(builder =>
-        {
-            builder.OpenComponent<TLayout>(0);
-            builder.AddAttribute(1, "ChildContent", childFragment);
-            builder.CloseComponent();
-        });
+        var mounted = ctx.MountFragment(InLayout<TLayout>(childFragment));
         return new RenderedComponent<TComponent>(childFragment, mounted) { Instance = instance };
     }
 }
