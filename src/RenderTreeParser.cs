@@ -91,9 +91,11 @@ public static class RenderTreeParser
                         parent.PreventDefaultEvents.Add(name["__internal_preventDefault_".Length..]);
                 }
                 else if (name.StartsWith("on", StringComparison.OrdinalIgnoreCase)
-                    && frame.AttributeEventHandlerId is not 0)
+                    && (frame.AttributeEventHandlerId is not 0 || frame.AttributeValue is Delegate))
                 {
-                    parent.EventHandlers[name] = frame.AttributeEventHandlerId;
+                    // A static parse has no renderer to give a handler an id, so it is left out.
+                    if (frame.AttributeEventHandlerId is not 0)
+                        parent.EventHandlers[name] = frame.AttributeEventHandlerId;
                 }
                 else if (frame.AttributeValue is bool flag)
                 {

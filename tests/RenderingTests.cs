@@ -25,6 +25,9 @@ public class RenderingTests
             b.AddMarkupContent(8, "<tr><td>cell</td></tr>");
             b.CloseElement();
             b.CloseElement();
+            b.OpenElement(9, "button");
+            b.AddAttribute(10, "onclick", (Action)(() => { }));
+            b.CloseElement();
         });
 
         var list = rendered.Find("ul.big")!;
@@ -35,6 +38,7 @@ public class RenderingTests
         Assert.Equal("<b>two</b>", rendered.Find("li.m")!.InnerHtml);
         Assert.Equal("<li class=\"m\"><b>two</b></li>", rendered.Find("li.m")!.OuterHtml);
         Assert.Equal("cell", rendered.Find("tbody > tr > td")!.TextContent);
+        Assert.Equal("<button></button>", rendered.Find("button")!.OuterHtml);
         Assert.Null(rendered.Find(".missing"));
     }
 
