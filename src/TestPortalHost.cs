@@ -18,29 +18,27 @@ public sealed class TestPortalHost : ComponentBase
         builder.AddAttribute(1, "data-testid", "overlay-root");
         builder.AddAttribute(2, "class", "wf-mui-test-overlay-root");
 
-        // The three fixed frames use sequence numbers 0 to 2, and dynamic ones follow from 3 in
-        // loop order.
-        var sequence = 3;
-
+        // Each entry's frames keep the same sequence numbers 3 to 9 whichever entries come
+        // before it and whichever optional attributes it has, so the diff keeps its content.
         foreach (var entry in PortalService.Entries)
         {
-            builder.OpenElement(sequence++, "div");
+            builder.OpenElement(3, "div");
             // Keys are applied per entry, so adding or removing one popover keeps the other
             // entries' elements in place.
             builder.SetKey(entry.Key);
 
-            builder.AddAttribute(sequence++, "data-overlay-slot", entry.Slot);
-            builder.AddAttribute(sequence++, "data-overlay-key", entry.Key);
+            builder.AddAttribute(4, "data-overlay-slot", entry.Slot);
+            builder.AddAttribute(5, "data-overlay-key", entry.Key);
 
             // Blank class or style values are left out rather than rendered as empty attributes.
             if (!string.IsNullOrWhiteSpace(entry.Class))
             {
-                builder.AddAttribute(sequence++, "class", entry.Class);
+                builder.AddAttribute(6, "class", entry.Class);
             }
 
             if (!string.IsNullOrWhiteSpace(entry.Style))
             {
-                builder.AddAttribute(sequence++, "style", entry.Style);
+                builder.AddAttribute(7, "style", entry.Style);
             }
 
             if (entry.Attributes is not null)
@@ -48,7 +46,7 @@ public sealed class TestPortalHost : ComponentBase
                 // User attributes come after class and style, so matching names in the dictionary
                 // can override them.
                 builder.AddMultipleAttributes(
-                    sequence++,
+                    8,
                     entry.Attributes.Select(attribute =>
                         new KeyValuePair<string, object>(attribute.Key, attribute.Value)));
             }
@@ -56,7 +54,7 @@ public sealed class TestPortalHost : ComponentBase
             // A hidden entry still renders its wrapper div with its attributes, but no content.
             if (entry.ShowContent && entry.Fragment is not null)
             {
-                builder.AddContent(sequence++, entry.Fragment);
+                builder.AddContent(9, entry.Fragment);
             }
 
             builder.CloseElement();

@@ -87,6 +87,23 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task Removing_an_earlier_popover_keeps_the_state_of_a_later_one()
+    {
+        using var ctx = new TestContext();
+        var service = new TestPopoverService();
+        ctx.Services.AddSingleton<IPopoverService>(service);
+        ctx.Services.AddSingleton<ITestPortalService>(service);
+        var first = ctx.MountComponent<PopoverProbe>();
+        var second = ctx.MountComponent<PopoverProbe>();
+
+        second.Find("#open").Click();
+        second.Find(".pop #inc").Click();
+        await service.DestroyPopoverAsync(first.Instance);
+        second.SetParametersAndRender();
+        Assert.Equal("1", second.Find(".pop #inc").TextContent);
+    }
+
+    [Fact]
     public void Without_a_popover_service_the_overlay_is_empty()
     {
         using var ctx = new TestContext();
