@@ -22,12 +22,13 @@ public static class TestingExtensions
         return new RenderedFragment(component, ctx.MountFragment(component).Root);
     }
 
-    // The fragment is captured, not evaluated, so the layout receives it as its ChildContent
-    // parameter when it renders.
+    // The fragment is captured, not evaluated, so the layout receives it when it renders: as Body
+    // for a LayoutComponentBase, and as ChildContent for any other layout.
     private static RenderFragment InLayout<TLayout>(RenderFragment fragment) where TLayout : IComponent => builder =>
     {
         builder.OpenComponent<TLayout>(0);
-        builder.AddAttribute(1, "ChildContent", fragment);
+        builder.AddAttribute(1, typeof(LayoutComponentBase).IsAssignableFrom(typeof(TLayout))
+            ? nameof(LayoutComponentBase.Body) : "ChildContent", fragment);
         builder.CloseComponent();
     };
 
@@ -58,8 +59,8 @@ public static class TestingExtensions
             builder.AddComponentReferenceCapture(i, component => instance = (TComponent)component);
             builder.CloseComponent();
         });
-        // The layout is mounted in the context's renderer with the component as its ChildContent,
-        // so the result follows the live tree.
+        // The layout is mounted in the context's renderer with the component as its content, so
+        // the result follows the live tree.
         var mounted = ctx.MountFragment(InLayout<TLayout>(childFragment));
         return new RenderedComponent<TComponent>(childFragment, mounted) { Instance = instance };
     }

@@ -140,7 +140,7 @@ public class RenderingTests
     public void RenderFragmentWithLayout_renders_the_fragment_inside_the_layout()
     {
         using var ctx = new TestContext();
-        var fragment = ctx.RenderFragmentWithLayout<Layout>(b => b.AddMarkupContent(0, "<i>hi</i>"));
+        var fragment = ctx.RenderFragmentWithLayout<BodyLayout>(b => b.AddMarkupContent(0, "<i>hi</i>"));
 
         Assert.Equal("<main class=\"layout\"><i>hi</i></main>", fragment.Root.InnerHtml);
     }
