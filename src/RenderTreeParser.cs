@@ -91,7 +91,7 @@ public static class RenderTreeParser
                         parent.PreventDefaultEvents.Add(name["__internal_preventDefault_".Length..]);
                 }
                 else if (name.StartsWith("on", StringComparison.OrdinalIgnoreCase)
-                    && (frame.AttributeEventHandlerId is not 0 || frame.AttributeValue is Delegate))
+                    && (frame.AttributeEventHandlerId is not 0 || frame.AttributeValue is Delegate or EventCallback))
                 {
                     // A static parse has no renderer to give a handler an id, so it is left out.
                     if (frame.AttributeEventHandlerId is not 0)

@@ -27,6 +27,7 @@ public class RenderingTests
             b.CloseElement();
             b.OpenElement(9, "button");
             b.AddAttribute(10, "onclick", (Action)(() => { }));
+            b.AddAttribute(11, "onfocus", EventCallback.Factory.Create(new Counter(), () => { }));
             b.CloseElement();
         });
 
