@@ -1,6 +1,3 @@
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.RenderTree;
-
 namespace SELVILOR.MuiBlazor.Extensions.Testing;
 
 // To render a static markup of our rendered component in place, we need to parse

@@ -1,6 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
-using Microsoft.JSInterop;
 
 namespace SELVILOR.MuiBlazor.Extensions.Testing;
 

@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Components;
-
 namespace SELVILOR.MuiBlazor.Extensions.Testing;
 
 /// <summary>
