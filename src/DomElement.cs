@@ -118,7 +118,7 @@ public sealed class DomElement : DomNode
 
         // A button without a type submits by default; an input without a type is a text field and
         // never submits.
-        var type = (control.GetAttribute("type") ?? (control.TagName == "button" ? "submit" : "text"));
+        var type = control.GetAttribute("type") ?? (control.TagName == "button" ? "submit" : "text");
         if (!type.Equals("submit", StringComparison.OrdinalIgnoreCase) || control.HasAttribute("disabled"))
         {
             return;

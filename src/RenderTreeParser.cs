@@ -81,7 +81,7 @@ public static class RenderTreeParser
                 if (name.StartsWith("__internal_stopPropagation_", StringComparison.Ordinal))
                 {
                     if (frame.AttributeValue is true)
-                            parent.StopPropagationEvents.Add(name["__internal_stopPropagation_".Length..]);
+                        parent.StopPropagationEvents.Add(name["__internal_stopPropagation_".Length..]);
                 }
                 else if (name.StartsWith("__internal_preventDefault_", StringComparison.Ordinal))
                 {

@@ -36,7 +36,7 @@ public static class TestingExtensions
     /// Renders a component within a <see cref="LayoutComponentBase" />.
     /// </summary>
     public static RenderedComponent<TComponent> RenderComponentInLayout<TComponent, TLayout>(
-        this TestContext ctx, 
+        this TestContext ctx,
         params (string Name, object? Value)[] parameters)
         where TComponent : IComponent
         where TLayout : IComponent
