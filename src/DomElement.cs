@@ -135,12 +135,12 @@ public sealed class DomElement : DomNode
         }
     }
 
-    public void TriggerEvent(string eventName, System.EventArgs eventArgs)
+    public void TriggerEvent(string eventName, EventArgs eventArgs)
     {
         TriggerEventAsync(eventName, eventArgs).GetAwaiter().GetResult();
     }
 
-    public async Task TriggerEventAsync(string eventName, System.EventArgs eventArgs)
+    public async Task TriggerEventAsync(string eventName, EventArgs eventArgs)
     {
         await DispatchNativeEventAsync(eventName, eventArgs);
     }
@@ -150,7 +150,7 @@ public sealed class DomElement : DomNode
     /// awaits them in that order; returns true when any visited element prevents the default for
     /// this event.
     /// </summary>
-    private async Task<bool> DispatchNativeEventAsync(string eventName, System.EventArgs eventArgs)
+    private async Task<bool> DispatchNativeEventAsync(string eventName, EventArgs eventArgs)
     {
         var prevented = false;
         var handlers = new List<(DomElement Element, ulong HandlerId)>();
@@ -184,7 +184,7 @@ public sealed class DomElement : DomNode
         return prevented;
     }
 
-    internal Func<ulong, System.EventArgs, Task>? DispatchEventAsync { get; set; }
+    internal Func<ulong, EventArgs, Task>? DispatchEventAsync { get; set; }
     internal Dictionary<string, ulong> EventHandlers { get; } = new(StringComparer.OrdinalIgnoreCase);
     internal HashSet<string> StopPropagationEvents { get; } = new(StringComparer.OrdinalIgnoreCase);
     internal HashSet<string> PreventDefaultEvents { get; } = new(StringComparer.OrdinalIgnoreCase);
