@@ -301,7 +301,7 @@ public sealed class TestRenderer : Renderer
         public TrackedComponentState(Renderer renderer, int componentId, IComponent component, ComponentState? parent, Action<int> onDisposing)
             : base(renderer, componentId, component, parent) => _onDisposing = onDisposing;
 
-        private Action<int>? _onDisposing;
+        private readonly Action<int> _onDisposing;
 
         public Task Disposal { get; private set; } = null!;
 
@@ -319,7 +319,7 @@ public sealed class TestRenderer : Renderer
                 }
                 finally
                 {
-                    _onDisposing!(ComponentId);
+                    _onDisposing(ComponentId);
                 }
             }
             return new ValueTask(Disposal);
