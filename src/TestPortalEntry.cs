@@ -5,12 +5,12 @@ namespace SELVILOR.MuiBlazor.Extensions.Testing;
 /// <summary>
 /// Represents one portal entry rendered by the test overlay host.
 /// </summary>
-/// <param name="Slot">The host slot that is requested the content (e.g. "popover").</param>
+/// <param name="Slot">The host slot that the content is requested for (e.g. "popover").</param>
 /// <param name="Key">The stable entry key used for tracking and removal.</param>
 /// <param name="Fragment">The render fragment to be shown.</param>
 /// <param name="ShowContent">Visibility hint tracked by the portal provider.</param>
 /// <param name="Class">Custom class of the popover content wrapper.</param>
-/// <param name="Style">Custom style of of the popover content wrapper.</param>
+/// <param name="Style">Custom style of the popover content wrapper.</param>
 /// <param name="Attributes">Extra HTML attributes applied when the popover is shown.</param>
 public sealed record TestPortalEntry(
     string Slot,
